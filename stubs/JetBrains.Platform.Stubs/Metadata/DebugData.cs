@@ -253,7 +253,9 @@ namespace JetBrains.Metadata.Debug
     {
       Kind = import.Kind;
       Alias = import.Alias.IsNil ? null : System.Text.Encoding.UTF8.GetString(reader.GetBlobBytes(import.Alias));
-      TargetNamespace = import.TargetNamespace.IsNil ? null : System.Text.Encoding.UTF8.GetString(reader.GetBlobBytes(import.TargetNamespace));
+      var hasNamespace = import.Kind is ImportDefinitionKind.ImportNamespace or ImportDefinitionKind.ImportAssemblyNamespace or ImportDefinitionKind.AliasNamespace
+        or ImportDefinitionKind.AliasAssemblyNamespace or ImportDefinitionKind.ImportXmlNamespace;
+      TargetNamespace = hasNamespace ? System.Text.Encoding.UTF8.GetString(reader.GetBlobBytes(import.TargetNamespace)) : null;
     }
 
     public ImportDefinitionKind Kind { get; }
@@ -261,6 +263,9 @@ namespace JetBrains.Metadata.Debug
     /// The alias an aliasing import declares; null for other imports.
     /// </summary>
     public string Alias { get; }
+    /// <summary>
+    /// The imported or aliased namespace; null for imports of a type or an assembly.
+    /// </summary>
     public string TargetNamespace { get; }
   }
 }
