@@ -31,7 +31,7 @@ namespace Mono.Debugging.Soft.MdbSymbols
     public IManagedSymbolMethod GetMethod(uint token)
     {
       var mdbMethod = myMdb.GetMethodByToken((int) token);
-      return new ManagedMdbSymbolMethod(mdbMethod, this);
+      return mdbMethod == null ? null : new ManagedMdbSymbolMethod(mdbMethod, this);
     }
 
     public IManagedSymbolDocument GetDocument(FileSystemPath url)
@@ -69,7 +69,7 @@ namespace Mono.Debugging.Soft.MdbSymbols
       // gives an empty array, not null.
       using (myReaderLock.UsingWriteLock())
       {
-        BuildMyDocumentToMethods();
+        if (myDocumentToMethods.Count == 0) BuildMyDocumentToMethods();
         return myDocumentToMethods.TryGetValue(url, out var methods)
             ? methods.ToArray()
             : EmptyArray<IManagedSymbolMethod>.Instance;

@@ -113,7 +113,7 @@ namespace Mono.Debugging.Soft.MdbSymbols
         myPdbSymbolReaderFactory = new ManagedPdbSymbolReaderFactory();
 
       return (ManagedPdbSymbolReader) myPdbSymbolReaderFactory.CreateManagedSymbolReader(assemblyPath,
-        DebugSymbolsKind.Portable);
+        DebugSymbolsKind.PdbOnly);
     }
 
     [CanBeNull]
@@ -123,7 +123,7 @@ namespace Mono.Debugging.Soft.MdbSymbols
         myPdbSymbolReaderFactory = new ManagedPdbSymbolReaderFactory();
 
       return (ManagedPdbSymbolReader) myPdbSymbolReaderFactory.CreateManagedSymbolReader(stream,
-        DebugSymbolsKind.Portable);
+        DebugSymbolsKind.PdbOnly);
     }
   }
 }

@@ -16,6 +16,7 @@ namespace JetBrains.Metadata.Debug
     private static readonly Guid ourStateMachineHoistedLocalScopesKind = new Guid("6DA9A61E-F8C7-4874-BE62-68BC5630DF71");
     private static readonly Guid ourAsyncMethodSteppingInformationKind = new Guid("54FD2AC5-E925-401A-9C2A-F94F171072F8");
 
+    // Owns the memory Reader reads from.
     private readonly MetadataReaderProvider myProvider;
     private readonly DebugDocument[] myDocuments;
     private readonly Dictionary<string, DebugDocument> myDocumentsByUrl = new Dictionary<string, DebugDocument>(StringComparer.Ordinal);

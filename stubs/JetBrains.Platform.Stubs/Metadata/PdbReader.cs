@@ -44,8 +44,9 @@ namespace JetBrains.Metadata.Debug.Pdb
     }
 
     /// <summary>
-    /// Reads the stream (from its current position) unless data was read under the same key and is still
-    /// in use; null when the stream holds no portable PDB.
+    /// Reads the stream unless data was read under the same key and is still in use; null when the stream
+    /// holds no portable PDB. The stream is seekable and holds the file from its start; it is read from
+    /// there, wherever an earlier reader left it.
     /// </summary>
     public static DebugData ReadPdb(Stream stream, string key)
     {
@@ -53,11 +54,11 @@ namespace JetBrains.Metadata.Debug.Pdb
       {
         if (ourCache.TryGetValue(key, out var cached) && cached.TryGetTarget(out var data))
           return data;
-        var start = stream.Position;
+        stream.Position = 0;
         var signature = new byte[4];
         if (stream.Read(signature, 0, 4) != 4 || signature[0] != 'B' || signature[1] != 'S' || signature[2] != 'J' || signature[3] != 'B')
           return null;
-        stream.Position = start;
+        stream.Position = 0;
         data = new DebugData(MetadataReaderProvider.FromPortablePdbStream(stream, MetadataStreamOptions.PrefetchMetadata | MetadataStreamOptions.LeaveOpen));
         foreach (var dead in ourCache.Where(x => !x.Value.TryGetTarget(out _)).Select(x => x.Key).ToArray())
           ourCache.Remove(dead);
