@@ -1,0 +1,8 @@
+namespace Mono.Debugging.Client
+{
+    public enum BreakEventStatus
+    {
+        NotBound,
+        Bound
+    }
+}

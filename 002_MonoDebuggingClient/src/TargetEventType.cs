@@ -1,0 +1,21 @@
+namespace Mono.Debugging.Client
+{
+    public enum TargetEventType
+    {
+        TargetHitBreakpoint,
+        TargetExceptionThrown,
+        TargetExited
+    }
+
+    public enum NotificationType
+    {
+        Info,
+        Warning,
+        Error
+    }
+
+    public enum NotificationSubject
+    {
+        Default
+    }
+}
