@@ -109,6 +109,18 @@ namespace Mono.Debugging.Soft.Tests
     }
 
     [Test]
+    public void InvalidPositionsAndUnknownBreakEventsAreRefused()
+    {
+      var manager = Start();
+      Assert.Throws<ArgumentOutOfRangeException>(() => manager.AddBreakpoint(null, ourUrl, 0, 1, false, null, null));
+      var twice = AddBreakpoint("@twice");
+      Assert.That(myLastMessage, Does.StartWith("Not found associated module"));
+      Assert.That(manager.Remove(twice), Is.True);
+      Assert.That(manager.Remove(twice), Is.False);
+      Assert.Throws<ArgumentException>(() => manager.GetStatus(twice));
+    }
+
+    [Test]
     public void BreakpointOnALineWithoutCodeStaysNotBound()
     {
       var manager = Start();
