@@ -11,7 +11,7 @@ namespace JetBrains.dotMemoryUnit.Tests
   {
     public class Item
     {
-      private long myA, myB;
+      public long A, B;
     }
 
     public class Holder
@@ -91,8 +91,14 @@ namespace JetBrains.dotMemoryUnit.Tests
       GC.KeepAlive(created);
     }
 
+    // Starts the test itself, as a runner would from inside the test method.
     [AssertTraffic(AllocatedObjectsCount = 30, Types = new[] {typeof(Item)})]
-    public Item[] AllocateWithLimitAbove() => NewItems(20);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Item[] AllocateWithLimitAbove()
+    {
+      DotMemoryUnitController.TestStart();
+      return NewItems(20);
+    }
 
     [AssertTraffic(AllocatedObjectsCount = 10, Types = new[] {typeof(Item)})]
     public Item[] AllocateWithLimitBelow() => NewItems(20);
@@ -100,7 +106,6 @@ namespace JetBrains.dotMemoryUnit.Tests
     [Test]
     public void AssertTrafficChecksLimitsAtTestEnd()
     {
-      DotMemoryUnitController.TestStart(GetType().GetMethod(nameof(AllocateWithLimitAbove)));
       var created = AllocateWithLimitAbove();
       Assert.DoesNotThrow(() => DotMemoryUnitController.TestEnd());
 
