@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -26,9 +25,7 @@ namespace Mono.Debugging.Soft.Tests
     {
       myDir = Directory.CreateTempSubdirectory().FullName;
       myMdbAssembly = Path.Combine(myDir, "Sample.dll");
-      using var mcs = Process.Start(new ProcessStartInfo("mcs", $"-debug -target:library -out:{myMdbAssembly} {ourSource}") {RedirectStandardOutput = true});
-      mcs.WaitForExit();
-      Assert.That(File.Exists(myMdbAssembly + ".mdb"), mcs.StandardOutput.ReadToEnd());
+      Mcs.CompileWithMdb(ourSource, myMdbAssembly, "-target:library");
     }
 
     [OneTimeTearDown]

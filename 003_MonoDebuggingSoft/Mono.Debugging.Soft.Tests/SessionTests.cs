@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -36,9 +35,7 @@ namespace Mono.Debugging.Soft.Tests
     {
       myDir = Directory.CreateTempSubdirectory().FullName;
       myExe = Path.Combine(myDir, "Target.exe");
-      using var mcs = Process.Start(new ProcessStartInfo("mcs", $"-debug -out:{myExe} {ourSource}") {RedirectStandardOutput = true});
-      mcs.WaitForExit();
-      Assert.That(File.Exists(myExe + ".mdb"), mcs.StandardOutput.ReadToEnd());
+      Mcs.CompileWithMdb(ourSource, myExe);
     }
 
     [OneTimeTearDown]
