@@ -106,12 +106,15 @@ namespace Mono.Debugging.Soft.Tests
     }
 
     [Test]
-    public void InvalidPositionsAndUnknownBreakEventsAreRefused()
+    public void UnboundBreakpointKeepsItsReasonWhenEnabledAgainAndInvalidOnesAreRefused()
     {
       var manager = Start();
       Assert.Throws<ArgumentOutOfRangeException>(() => manager.AddBreakpoint(null, ourUrl, 0, 1, false, null, null));
       var twice = AddBreakpoint("@twice");
-      Assert.That(myLastMessage, Does.StartWith("Not found associated module"));
+      twice.Disable();
+      Assert.That(myLastMessage, Is.EqualTo("Disabled"));
+      twice.Enable();
+      Assert.That((manager.GetStatus(twice), myLastMessage), Is.EqualTo((BreakEventStatus.NotBound, $"Not found associated module for breakpoint {twice}")));
       Assert.That(manager.Remove(twice), Is.True);
       Assert.That(manager.Remove(twice), Is.False);
       Assert.Throws<ArgumentException>(() => manager.GetStatus(twice));
@@ -144,6 +147,7 @@ namespace Mono.Debugging.Soft.Tests
       AssertStop("@joined", joined);
 
       thrown.Enable();
+      Assert.That(manager.GetStatus(thrown), Is.EqualTo(BreakEventStatus.Bound));
       mySession.Continue();
       AssertStop("@throw", thrown);
       ContinueToExit();

@@ -12,7 +12,6 @@ namespace Mono.Debugging.Client.Breakpoints
     {
         private readonly IDebuggerSessionInternal mySession;
         private readonly List<IBindingBreakEvent<TModule>> myBindingBreakEvents = new List<IBindingBreakEvent<TModule>>();
-        private string myStatusMessage;
 
         public BreakEventInfo([NotNull] IDebuggerSessionInternal session, [NotNull] BreakEvent breakEvent)
         {
@@ -22,6 +21,7 @@ namespace Mono.Debugging.Client.Breakpoints
 
         [NotNull] public BreakEvent BreakEvent { get; }
         public BreakEventStatus Status { get; private set; }
+        [CanBeNull] public string StatusMessage { get; private set; }
 
         [NotNull] public IBindingBreakEvent<TModule>[] BindingBreakEvents => myBindingBreakEvents.ToArray();
 
@@ -29,10 +29,10 @@ namespace Mono.Debugging.Client.Breakpoints
 
         public void SetStatus(BreakEventStatus status, [CanBeNull] string message)
         {
-            if (Status == status && myStatusMessage == message)
+            if (Status == status && StatusMessage == message)
                 return;
             Status = status;
-            myStatusMessage = message;
+            StatusMessage = message;
             StatusChanged?.Invoke(BreakEvent, status, message);
         }
 

@@ -170,10 +170,22 @@ namespace Mono.Debugging.Client.Breakpoints
             var breakEventInfo = CreateBreakEventInfo(lifetime, breakEvent, statusChangedHandler);
             breakEventInfo.SetStatus(BreakEventStatus.NotBound, string.Format("Not found associated module for breakpoint {0}", breakEvent));
 
-            // Both handlers fire on every enable change. setDisabledStatus sets NotBound
-            // "Disabled" even when enabling; a later bind sets the status again.
+            // Both handlers fire on every enable change. Disabling sets NotBound "Disabled"; enabling
+            // gives back Bound when the event holds bindings, else NotBound with its earlier reason.
             Action<bool> setForAllBindingBreakEvents = enabled => breakEventInfo.SetForAllBindingBreakEvents(enabled);
-            Action<bool> setDisabledStatus = enabled => breakEventInfo.SetStatus(BreakEventStatus.NotBound, "Disabled");
+            string reasonBeforeDisabled = null;
+            Action<bool> setDisabledStatus = enabled =>
+            {
+                if (!enabled)
+                {
+                    reasonBeforeDisabled = breakEventInfo.StatusMessage;
+                    breakEventInfo.SetStatus(BreakEventStatus.NotBound, "Disabled");
+                }
+                else if (breakEventInfo.BindingBreakEvents.IsEmpty())
+                    breakEventInfo.SetStatus(BreakEventStatus.NotBound, reasonBeforeDisabled);
+                else
+                    breakEventInfo.SetStatus(BreakEventStatus.Bound, null);
+            };
             breakEvent.EnableStatusChanged += setForAllBindingBreakEvents;
             breakEvent.EnableStatusChanged += setDisabledStatus;
             // With a null lifetime nothing removes the event automatically; the caller must call
