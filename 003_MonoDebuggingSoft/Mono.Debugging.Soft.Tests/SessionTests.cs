@@ -187,6 +187,18 @@ namespace Mono.Debugging.Soft.Tests
     }
 
     [Test]
+    public void BreakpointAndRunToCursorOnOneLineMakeOneStop()
+    {
+      var manager = Start();
+      var joined = AddBreakpoint("@joined");
+      manager.AddRunToCursorBreakpoint(null, ourUrl, Line("@joined"), 1);
+      mySession.Run(myExe);
+      Assert.That(Next().Backtrace.Frames[0].Line, Is.EqualTo(Line("@joined")));
+      Assert.That(manager.BreakEvents, Is.EqualTo(new[] {joined}));
+      ContinueToExit();
+    }
+
+    [Test]
     public void CatchpointStopsOnItsException()
     {
       var manager = Start();

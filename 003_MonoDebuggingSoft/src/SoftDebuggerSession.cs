@@ -110,12 +110,13 @@ namespace Mono.Debugging.Soft
           if (eventSet.Events.Any(x => x.EventType == EventType.VMDisconnect))
             break;
 
-          var stopped = false;
+          // Break events that stop the program together make one stop.
+          TargetEventArgs stop = null;
           foreach (var e in eventSet.Events)
           {
             try
             {
-              stopped |= HandleEvent(e);
+              stop = HandleEvent(e) ?? stop;
             }
             catch (VMDisconnectedException)
             {
@@ -126,9 +127,11 @@ namespace Mono.Debugging.Soft
               HandleException(ex);
             }
           }
+          if (stop != null)
+            TargetEvent?.Invoke(this, stop);
           // The program waits at its start, though that event set tells of no suspension.
-          if (!stopped && (eventSet.SuspendPolicy != SuspendPolicy.None || eventSet.Events.Any(x => x is VMStartEvent)))
-            VirtualMachine.Resume();
+          else if (eventSet.SuspendPolicy != SuspendPolicy.None || eventSet.Events.Any(x => x is VMStartEvent))
+            ResumeUnlessRunning();
         }
       }
       catch (Exception e) when (e is VMDisconnectedException || e is ObjectDisposedException || e is IOException)
@@ -140,57 +143,69 @@ namespace Mono.Debugging.Soft
     }
 
     /// <summary>
-    /// True when the event stops the program.
+    /// Continue may already have resumed the program.
     /// </summary>
-    private bool HandleEvent(Event e)
+    private void ResumeUnlessRunning()
+    {
+      try
+      {
+        VirtualMachine.Resume();
+      }
+      catch (VMNotSuspendedException)
+      {
+      }
+    }
+
+    /// <summary>
+    /// The stop when the event stops the program, else null.
+    /// </summary>
+    private TargetEventArgs HandleEvent(Event e)
     {
       switch (e)
       {
         case VMStartEvent _:
           foreach (var assembly in VirtualMachine.RootDomain.GetAssemblies())
             OnAssemblyLoaded(assembly);
-          return false;
+          return null;
         case AssemblyLoadEvent assemblyLoad:
           OnAssemblyLoaded(assemblyLoad.Assembly);
-          return false;
+          return null;
         case AssemblyUnloadEvent assemblyUnload:
           var assemblyInfo = AppDomainsManager.TryGetAssemblyInfo(assemblyUnload.Assembly);
           foreach (var moduleInfo in assemblyInfo?.GetAllModules() ?? EmptyArray<SoftDebuggerModuleInfo>.Instance)
             BreakpointsManager.UnbindBreakEventsForModule(moduleInfo.Module);
           AppDomainsManager.RemoveAssemblyInfo(assemblyUnload.Assembly);
-          return false;
+          return null;
         case TypeLoadEvent typeLoad:
           OnTypeLoaded(typeLoad.Type);
-          return false;
+          return null;
         case ThreadStartEvent threadStart:
           ThreadStarted?.Invoke(this, new ThreadEventArgs((int) threadStart.Thread.Id));
-          return false;
+          return null;
         case ThreadDeathEvent threadDeath:
           ThreadExited?.Invoke(this, new ThreadEventArgs((int) threadDeath.Thread.Id));
-          return false;
+          return null;
         case BreakpointEvent breakpointHit:
           var breakEvent = BreakpointsManager.TryGetBreakEvent(breakpointHit.Request);
           if (breakEvent == null)
-            return false;
+            return null;
           // A run-to-cursor breakpoint serves one stop.
           if (breakEvent is RunToCursorBreakpoint)
             BreakpointsManager.Remove(breakEvent);
-          Stop(new TargetEventArgs(TargetEventType.TargetHitBreakpoint), breakpointHit.Thread, breakEvent);
-          return true;
+          return Stop(new TargetEventArgs(TargetEventType.TargetHitBreakpoint), breakpointHit.Thread, breakEvent);
         case ExceptionEvent exception:
           if (!(BreakpointsManager.TryGetBreakEvent(exception.Request) is Catchpoint catchpoint))
-            return false;
+            return null;
           var frames = exception.Thread.GetFrameLocations();
           var inMyCode = frames.Length > 0 && frames[0] != null && !string.IsNullOrEmpty(frames[0].SourceFile);
           if (catchpoint.JustMyCode && !inMyCode)
-            return false;
-          Stop(new ExceptionTargetEventArgs(TargetEventType.TargetExceptionThrown, false, inMyCode), exception.Thread, catchpoint);
-          return true;
+            return null;
+          return Stop(new ExceptionTargetEventArgs(TargetEventType.TargetExceptionThrown, false, inMyCode), exception.Thread, catchpoint);
         case VMDeathEvent death:
           myExitCode = death.ExitCode;
-          return false;
+          return null;
       }
-      return false;
+      return null;
     }
 
     private void OnAssemblyLoaded(AssemblyMirror assembly)
@@ -213,7 +228,7 @@ namespace Mono.Debugging.Soft
         x => x is Breakpoint breakpoint ? sourceFiles.Contains(breakpoint.FileName) : x is Catchpoint catchpoint && catchpoint.ExceptionName == type.FullName);
     }
 
-    private void Stop(TargetEventArgs args, ThreadMirror thread, BreakEvent breakEvent)
+    private TargetEventArgs Stop(TargetEventArgs args, ThreadMirror thread, BreakEvent breakEvent)
     {
       ActiveThread = thread;
       args.IsStopEvent = true;
@@ -224,7 +239,7 @@ namespace Mono.Debugging.Soft
         .Select(x => x == null ? new SourceLocation(FileSystemPath.Empty, 0, 0)
           : new SourceLocation(FileSystemPath.TryParse(x.SourceFile, FileSystemPathInternStrategy.LOCAL), x.LineNumber, x.ColumnNumber))
         .ToArray());
-      TargetEvent?.Invoke(this, args);
+      return args;
     }
 
     private ProcessInfo GetProcessInfo() => new ProcessInfo(myProcess.Id, myProcess.StartInfo.ArgumentList.Last());
