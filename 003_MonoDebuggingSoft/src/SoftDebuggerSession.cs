@@ -200,7 +200,7 @@ namespace Mono.Debugging.Soft
           var inMyCode = frames.Length > 0 && frames[0] != null && !string.IsNullOrEmpty(frames[0].SourceFile);
           if (catchpoint.JustMyCode && !inMyCode)
             return null;
-          return Stop(new ExceptionTargetEventArgs(TargetEventType.TargetExceptionThrown, false, inMyCode), exception.Thread, catchpoint);
+          return Stop(new ExceptionTargetEventArgs(TargetEventType.TargetExceptionThrown, false, inMyCode), exception.Thread, catchpoint, frames);
         case VMDeathEvent death:
           myExitCode = death.ExitCode;
           return null;
@@ -228,14 +228,14 @@ namespace Mono.Debugging.Soft
         x => x is Breakpoint breakpoint ? sourceFiles.Contains(breakpoint.FileName) : x is Catchpoint catchpoint && catchpoint.ExceptionName == type.FullName);
     }
 
-    private TargetEventArgs Stop(TargetEventArgs args, ThreadMirror thread, BreakEvent breakEvent)
+    private TargetEventArgs Stop(TargetEventArgs args, ThreadMirror thread, BreakEvent breakEvent, Location[] frames = null)
     {
       ActiveThread = thread;
       args.IsStopEvent = true;
       args.BreakEvent = breakEvent;
       args.Thread = new ThreadInfo(thread.Id, thread.Name);
       args.Process = GetProcessInfo();
-      args.Backtrace = new Backtrace(thread.GetFrameLocations()
+      args.Backtrace = new Backtrace((frames ?? thread.GetFrameLocations())
         .Select(x => x == null ? new SourceLocation(FileSystemPath.Empty, 0, 0)
           : new SourceLocation(FileSystemPath.TryParse(x.SourceFile, FileSystemPathInternStrategy.LOCAL), x.LineNumber, x.ColumnNumber))
         .ToArray());
