@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using JetBrains.Annotations;
 using JetBrains.Debugger.CorApi.ComInterop;
@@ -70,9 +71,10 @@ namespace Mono.Debugging.Win32
       {
         ClearMetadata(module);
         ClearMethodTables(module);
+        unprocessedModules.Remove(module);
         // This drops the whole namespace set of the module's app domain, not only this module's
-        // entries. Other modules in that domain are not queued again, so their namespaces come
-        // back only if their tables are rebuilt.
+        // entries. The other modules in that domain are queued again, so the next query collects
+        // their namespaces anew.
         ClearNamespaces(module);
       }
     }
@@ -125,9 +127,10 @@ namespace Mono.Debugging.Win32
     {
       using (metadataLock.UsingReadLock())
       {
-        // Fast path when no newly loaded module still needs its extension namespaces collected.
-        if (unprocessedModules.IsEmpty())
-          return GetOrCreateExMethodNamespacesForAppDomain(appDomain);
+        // Fast path when no newly loaded module still needs its extension namespaces collected and
+        // the domain already has its set; creating the set needs the write lock.
+        if (unprocessedModules.IsEmpty() && appDomainExMethodNamespaces.TryGetValue(appDomain, out var namespaces))
+          return namespaces;
       }
 
       using (metadataLock.UsingWriteLock())
@@ -171,6 +174,13 @@ namespace Mono.Debugging.Win32
       var assembly = module.GetAssembly();
       var appDomain = assembly.GetAppDomain();
       appDomainExMethodNamespaces.Remove(appDomain);
+      // The domain's other modules are queued again with their tables dropped, since a cached table
+      // adds no namespaces when it is asked for again.
+      foreach (var other in methodTables.Keys.Where(x => x.GetAssembly().GetAppDomain() == appDomain).ToList())
+      {
+        methodTables.Remove(other);
+        unprocessedModules.Add(other);
+      }
     }
 
     private void ClearMethodTables([NotNull] ICorDebugModule module)
