@@ -1,5 +1,5 @@
 /*
- * Stand-in for the memory profiler host of 006_dotMemoryUnit (the profiler itself is not rebuilt).
+ * Stand-in for the memory profiler host of JetBrains.dotMemoryUnit (the profiler itself is not rebuilt).
  * It runs inside the test process, switched on from outside the test code by the environment
  * variable DOTMEMORYUNIT_PROFILER_HOST = "MemoryProfilerStandIn.MemoryProfiler, MemoryProfilerStandIn".
  * Each snapshot runs a full GC, then reads the whole managed heap of the process with ClrMD (type,
