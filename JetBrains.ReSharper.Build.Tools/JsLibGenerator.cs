@@ -183,7 +183,7 @@ namespace JetBrains.ReSharper.Build.Tools
         formattingWriter.WriteLine(line);
       }
 
-      var name1 = method.Attribute("name").Value;
+      var methodName = method.Attribute("name").Value;
       var paramList = string.Join(", ", parameters.ToArray());
       // A global class puts its members at top level, so its method "f" becomes "f = function()
       // ...", with neither a class prefix nor "prototype.".
@@ -191,19 +191,19 @@ namespace JetBrains.ReSharper.Build.Tools
       var classPrefix = isGlobal ? "" : className + ".";
       // The constructor replaces the class name itself with an empty function and ignores the
       // prefix and the member access.
-      if (name1 == "__constructor__")
+      if (methodName == "__constructor__")
       {
         formattingWriter.WriteLine("{0} = function({1}) {{ }}", className, paramList);
       }
       else if (returnType != "void")
       {
-        formattingWriter.WriteLine("{0}{3}{1} = function({2}) {{", classPrefix, name1, paramList, memberAccess);
+        formattingWriter.WriteLine("{0}{3}{1} = function({2}) {{", classPrefix, methodName, paramList, memberAccess);
         formattingWriter.WriteLine("return {0};", returnValue);
         formattingWriter.WriteLine("}}");
       }
       else
       {
-        formattingWriter.WriteLine("{0}{3}{1} = function({2}) {{ }}", classPrefix, name1, paramList, memberAccess);
+        formattingWriter.WriteLine("{0}{3}{1} = function({2}) {{ }}", classPrefix, methodName, paramList, memberAccess);
       }
     }
 
