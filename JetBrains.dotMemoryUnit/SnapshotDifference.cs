@@ -15,8 +15,8 @@ namespace JetBrains.dotMemoryUnit {
   public struct SnapshotDifference {
     private readonly Query myComparisonExpression;
 
-    internal SnapshotDifference(Snapshot snapshot1, Snapshot snapshot2) {
-      myComparisonExpression = QueryBuilder.CreateComparisonQuery(new SnapshotPair(snapshot1.Id, snapshot2.Id));
+    internal SnapshotDifference(Snapshot oldSnapshot, Snapshot newSnapshot) {
+      myComparisonExpression = QueryBuilder.CreateComparisonQuery(new SnapshotPair(oldSnapshot.Id, newSnapshot.Id));
     }
 
     public ObjectSet GetNewObjects(Func<ObjectProperty, Query> query = null) {

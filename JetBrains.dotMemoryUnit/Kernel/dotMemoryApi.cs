@@ -10,14 +10,14 @@ namespace JetBrains.dotMemoryUnit.Kernel
       return new Memory(Client.DotMemoryUnitProxy.GetSnapshot());
     }
 
-    public static SnapshotDifference GetDifference(Snapshot snapshot1, Snapshot snapshot2)
+    public static SnapshotDifference GetDifference(Snapshot oldSnapshot, Snapshot newSnapshot)
     {
-      return new SnapshotDifference(snapshot1, snapshot2);
+      return new SnapshotDifference(oldSnapshot, newSnapshot);
     }
 
-    public static Traffic GetTrafficBetween(Snapshot snapshot1, Snapshot snapshot2)
+    public static Traffic GetTrafficBetween(Snapshot oldSnapshot, Snapshot newSnapshot)
     {
-      return QueryBuilder.CreateTrafficQuery(snapshot1.Id, snapshot2.Id);
+      return QueryBuilder.CreateTrafficQuery(oldSnapshot.Id, newSnapshot.Id);
     }
   }
 }
