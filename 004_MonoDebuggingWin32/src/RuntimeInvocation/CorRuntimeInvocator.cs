@@ -52,7 +52,7 @@ namespace Mono.Debugging.Win32.RuntimeInvocation
             var methodParameters = method.Parameters;
             // Formal parameter types with class and method type parameters substituted, used for
             // default values and argument conversion.
-            var preservedTypeParameters = methodParameters
+            var parameterTypes = methodParameters
                 .Select(parameter => entityProperties.SubstituteAllTypeParameters(result.SelectedCandidate, parameter.Type, result.MethodTypeArguments))
                 .ToArray();
 
@@ -61,11 +61,11 @@ namespace Mono.Debugging.Win32.RuntimeInvocation
             // parameters fills slots 1 and 2.
             if (methodParameters.Length > argValues.Length)
             {
-                var newArgValues = argValues;
+                var suppliedArgValues = argValues;
                 argValues = new ICorValue[methodParameters.Length];
-                Array.Copy(newArgValues, argValues, newArgValues.Length);
+                Array.Copy(suppliedArgValues, argValues, suppliedArgValues.Length);
 
-                for (var i = newArgValues.Length; i < argValues.Length; i++)
+                for (var i = suppliedArgValues.Length; i < argValues.Length; i++)
                 {
                     var parameter = methodParameters[i];
                     if (!parameter.HasDefaultValue)
@@ -78,7 +78,7 @@ namespace Mono.Debugging.Win32.RuntimeInvocation
                     // A null default becomes a typed null of the parameter's substituted type.
                     if (defaultValue == null)
                     {
-                        var defaultValueType = entityProperties.SubstituteAllTypeParameters(result.SelectedCandidate, preservedTypeParameters[i], result.MethodTypeArguments);
+                        var defaultValueType = entityProperties.SubstituteAllTypeParameters(result.SelectedCandidate, parameterTypes[i], result.MethodTypeArguments);
                         var defaultDebuggerType = defaultValueType.ConstructCorType(ctx);
                         defaultValueObj = Adapter.CreateNullValue(ctx, defaultDebuggerType);
                     }
@@ -94,7 +94,7 @@ namespace Mono.Debugging.Win32.RuntimeInvocation
             for (var i = 0; i < methodParameters.Length; i++)
             {
                 var argValue = argValues[i];
-                var formal = preservedTypeParameters[i];
+                var formal = parameterTypes[i];
                 argValue = Adapter.ConvertArgIfNeeded(ctx, argValue, formal, typeGenericMetadataArguments, result.MethodTypeArguments);
                 argValue = Adapter.ConvertNumericArgIfNeeded(ctx, argValue, formal);
                 argValues[i] = argValue;
