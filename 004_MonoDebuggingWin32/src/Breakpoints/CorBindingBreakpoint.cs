@@ -43,10 +43,9 @@ namespace Mono.Debugging.Win32.Breakpoints
         }
         catch (COMException e)
         {
-          var winApiCode = (HResults) e.HResult;
           // Once the process is gone there is nothing to report, so this returns false without
           // logging.
-          if ((int) winApiCode == CORDBG_E_PROCESS_TERMINATED) return false;
+          if (e.HResult == CORDBG_E_PROCESS_TERMINATED) return false;
 
           DebuggerLoggingService.LogError($"Failed to IsActive breakpoint, {myModule.GetName()}, methodToken {myMethodToken}, offset {myOffset}", e);
 
@@ -61,10 +60,9 @@ namespace Mono.Debugging.Win32.Breakpoints
         }
         catch (COMException e)
         {
-          var winApiCode = (HResults) e.HResult;
           // Activation on a dead process is silently ignored, leaving the breakpoint in whatever
           // state it had.
-          if ((int) winApiCode == CORDBG_E_PROCESS_TERMINATED) return;
+          if (e.HResult == CORDBG_E_PROCESS_TERMINATED) return;
 
           DebuggerLoggingService.LogError($"Failed to Activate breakpoint, {myModule.GetName()}, methodToken {myMethodToken}, offset {myOffset}", e);
         }
