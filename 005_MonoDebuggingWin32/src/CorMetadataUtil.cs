@@ -36,7 +36,7 @@ namespace Mono.Debugging.Win32
       {
         // An end marker never names a real type, so reaching it means the debug type is malformed.
         case ElementType.E_T_END:
-          throw new InvalidOperationException(StringEx.FormatEx("Invalid element type {0}", (object) elementType));
+          throw new InvalidOperationException(StringEx.FormatEx("Invalid element type {0}", elementType));
         case ElementType.E_T_VOID:
         case ElementType.E_T_BOOLEAN:
         case ElementType.E_T_CHAR:
@@ -79,24 +79,24 @@ namespace Mono.Debugging.Win32
           HResultsEx.AssertSucceeded(type.GetFirstTypeParameter(out szArrayElementType), "Could not get the First Type Parameter of a Type.");
           return (IMetadataType) MetadataTypeFactory.CreateArrayType(szArrayElementType.GetMetadataType(session));
         case ElementType.E_T_ARRAY:
-          uint pcRank;
-          HResultsEx.AssertSucceeded(type.GetRank(&pcRank), "Could not get the Rank of a Type.");
+          uint rank;
+          HResultsEx.AssertSucceeded(type.GetRank(&rank), "Could not get the Rank of a Type.");
           // Only the rank is recovered here; every dimension gets size 1 and lower bound 0, e.g.
           // rank 2 gives sizes {1,1} and bounds {0,0}.
-          uint[] sizes = new uint[(int) pcRank];
-          int[] lowerBounds = new int[(int) pcRank];
-          for (int index = 0; (long) index < (long) pcRank; ++index)
+          uint[] sizes = new uint[(int) rank];
+          int[] lowerBounds = new int[(int) rank];
+          for (int index = 0; index < rank; ++index)
           {
             sizes[index] = 1U;
             lowerBounds[index] = 0;
           }
           ICorDebugType arrayElementType;
           HResultsEx.AssertSucceeded(type.GetFirstTypeParameter(out arrayElementType), "Could not get the First Type Parameter of a Type.");
-          return (IMetadataType) MetadataTypeFactory.CreateArrayType(arrayElementType.GetMetadataType(session), pcRank, sizes, lowerBounds);
+          return (IMetadataType) MetadataTypeFactory.CreateArrayType(arrayElementType.GetMetadataType(session), rank, sizes, lowerBounds);
         default:
           // Any other element type, such as a generic parameter or function pointer, is not
           // handled and throws.
-          throw new InvalidOperationException(StringEx.FormatEx("Should not get {0} there", (object) elementType));
+          throw new InvalidOperationException(StringEx.FormatEx("Should not get {0} there", elementType));
       }
     }
 
@@ -153,15 +153,14 @@ namespace Mono.Debugging.Win32
       {
         uint mdTypeDef;
         HResultsEx.AssertSucceeded(typeclass.GetToken(&mdTypeDef), "Could not get the mdTypeDef Token of a Class.");
-        IMetadataTypeInfo fromToken = ((IMetadataAssembly) metadataForModule).GetTypeInfoFromToken(new MetadataToken(mdTypeDef));
-        ICorDebugType[] corDebugTypeArray = maybeTypeArgs;
+        IMetadataTypeInfo typeInfo = ((IMetadataAssembly) metadataForModule).GetTypeInfoFromToken(new MetadataToken(mdTypeDef));
         // A null or empty argument array both yield a non-generic class type.
-        if (CollectionUtil.IsNullOrEmpty<ICorDebugType>((ICollection<ICorDebugType>) corDebugTypeArray))
-          return (IMetadataType) MetadataTypeFactory.CreateClassType(fromToken);
+        if (CollectionUtil.IsNullOrEmpty<ICorDebugType>((ICollection<ICorDebugType>) maybeTypeArgs))
+          return (IMetadataType) MetadataTypeFactory.CreateClassType(typeInfo);
         List<IMetadataType> metadataTypeList = new List<IMetadataType>();
-        foreach (ICorDebugType type in corDebugTypeArray)
+        foreach (ICorDebugType type in maybeTypeArgs)
           metadataTypeList.Add(type.GetMetadataType(session));
-        return (IMetadataType) MetadataTypeFactory.CreateClassType(fromToken, metadataTypeList.ToArray());
+        return (IMetadataType) MetadataTypeFactory.CreateClassType(typeInfo, metadataTypeList.ToArray());
       }
       // Without metadata for the class's module the type cannot be decoded, so an undecoded
       // placeholder is returned rather than throwing.
@@ -176,7 +175,7 @@ namespace Mono.Debugging.Win32
       ICorDebugModule module = func.GetModule();
       IMetadataAssemblyInternals metadataForModule = session.GetMetadataForModule(module);
       if (metadataForModule == null)
-        return (MethodSpecification) null;
+        return null;
       uint token;
       HResultsEx.AssertSucceeded(func.GetToken(&token));
       return metadataForModule.GetMethodFromToken(new MetadataToken(token));
@@ -211,10 +210,10 @@ namespace Mono.Debugging.Win32
         ICorDebugType pElementType = arrayType.ElementType.ConstructCorType(typeTypeArgs, methodTypeArgs, ctx);
         // Rank 1 maps to a single-dimension zero-based array, so a true rank-1 multi-dimensional
         // array becomes an SZARRAY here.
-        CorElementType typ = arrayType.Rank > 1U ? CorElementType.E_T_ARRAY : CorElementType.E_T_SZARRAY;
+        CorElementType arrayKind = arrayType.Rank > 1U ? CorElementType.E_T_ARRAY : CorElementType.E_T_SZARRAY;
         uint rank = arrayType.Rank;
         ICorDebugType ppType;
-        HResultsEx.AssertSucceeded(corDebugAppDomain2.GetArrayOrPointerType(typ, rank, pElementType, out ppType), StringEx.FormatEx("Could not create array cor type for {0}", (object) type));
+        HResultsEx.AssertSucceeded(corDebugAppDomain2.GetArrayOrPointerType(arrayKind, rank, pElementType, out ppType), StringEx.FormatEx("Could not create array cor type for {0}", type));
         return ppType;
       }
       if (type is IMetadataPointerType)
@@ -223,7 +222,7 @@ namespace Mono.Debugging.Win32
         ICorDebugAppDomain2 pointerAppDomain2 = appDomain.QueryInteface<ICorDebugAppDomain2>();
         ICorDebugType pElementType = pointerType.Type.ConstructCorType(typeTypeArgs, methodTypeArgs, ctx);
         ICorDebugType ppType;
-        HResultsEx.AssertSucceeded(pointerAppDomain2.GetArrayOrPointerType(CorElementType.E_T_PTR, 0U, pElementType, out ppType), StringEx.FormatEx("Could not create pointer cor type for {0}", (object) type));
+        HResultsEx.AssertSucceeded(pointerAppDomain2.GetArrayOrPointerType(CorElementType.E_T_PTR, 0U, pElementType, out ppType), StringEx.FormatEx("Could not create pointer cor type for {0}", type));
         return ppType;
       }
       if (type is IMetadataReferenceType)
@@ -232,7 +231,7 @@ namespace Mono.Debugging.Win32
         ICorDebugAppDomain2 referenceAppDomain2 = appDomain.QueryInteface<ICorDebugAppDomain2>();
         ICorDebugType pElementType = metadataReferenceType.Type.ConstructCorType(typeTypeArgs, methodTypeArgs, ctx);
         ICorDebugType ppType;
-        HResultsEx.AssertSucceeded(referenceAppDomain2.GetArrayOrPointerType(CorElementType.E_T_BYREF, 0U, pElementType, out ppType), StringEx.FormatEx("Could not create ref cor type for {0}", (object) type));
+        HResultsEx.AssertSucceeded(referenceAppDomain2.GetArrayOrPointerType(CorElementType.E_T_BYREF, 0U, pElementType, out ppType), StringEx.FormatEx("Could not create ref cor type for {0}", type));
         return ppType;
       }
       // Function pointer types have no debug type equivalent here.
@@ -253,7 +252,7 @@ namespace Mono.Debugging.Win32
             ICorDebugClass ppClass;
             // The type's token is only valid within its defining module, which is why the module
             // match above must come first.
-            HResultsEx.AssertSucceeded(module.GetClassFromToken((uint) typeInfo.Token.Value, out ppClass), StringEx.FormatEx("Could not get class for type info {0}", (object) typeInfo));
+            HResultsEx.AssertSucceeded(module.GetClassFromToken((uint) typeInfo.Token.Value, out ppClass), StringEx.FormatEx("Could not get class for type info {0}", typeInfo));
             // Generic arguments are converted recursively with the same substitutions, so nested
             // generic parameters resolve too.
             IMetadataType[] genericArgumentsForType = MetadataEx.GetGenericArgumentsForType(type);
@@ -269,10 +268,10 @@ namespace Mono.Debugging.Win32
           }
         }
         // Reached when the defining assembly is not loaded in this app domain.
-        throw new InvalidOperationException(StringEx.FormatEx("Could not find module for type {0}", (object) typeInfo));
+        throw new InvalidOperationException(StringEx.FormatEx("Could not find module for type {0}", typeInfo));
       }
       if (!(type is IMetadataGenericArgumentReferenceType))
-        throw new NotSupportedException(StringEx.FormatEx("Could not create cor type because metadata type {0} is not supported", (object) type));
+        throw new NotSupportedException(StringEx.FormatEx("Could not create cor type because metadata type {0} is not supported", type));
       IMetadataGenericArgumentReferenceType argumentReferenceType = (IMetadataGenericArgumentReferenceType) type;
       // Generic parameter references are filled in positionally from the caller's method or type
       // arguments; a missing index throws rather than guessing.
@@ -280,11 +279,11 @@ namespace Mono.Debugging.Win32
       if (argumentReferenceType.Argument.Kind == GenericArgumentKind.Method)
       {
         if (methodTypeArgs.Length <= argumentIndex)
-          throw new InvalidOperationException(string.Format("Cannot substitute generic method parameter with index {0} because method substitution has only {1} types", (object) argumentIndex, (object) methodTypeArgs.Length));
+          throw new InvalidOperationException(string.Format("Cannot substitute generic method parameter with index {0} because method substitution has only {1} types", argumentIndex, methodTypeArgs.Length));
         return methodTypeArgs[argumentIndex];
       }
       if (typeTypeArgs.Length <= argumentIndex)
-        throw new InvalidOperationException(string.Format("Cannot substitute generic type parameter with index {0} because type substitution has only {1} types", (object) argumentIndex, (object) typeTypeArgs.Length));
+        throw new InvalidOperationException(string.Format("Cannot substitute generic type parameter with index {0} because type substitution has only {1} types", argumentIndex, typeTypeArgs.Length));
       return typeTypeArgs[argumentIndex];
     }
 
@@ -328,7 +327,7 @@ namespace Mono.Debugging.Win32
       if (typeInfo == null || typeInfo.Assembly == null)
         return ctx.Session.GetCoreLibModule(appDomain).Module;
       // A type that has an owning assembly but whose class lookup failed is treated as an error.
-      throw new InvalidOperationException(StringEx.FormatEx("Failed to get module for type {0}", (object) typeInfo));
+      throw new InvalidOperationException(StringEx.FormatEx("Failed to get module for type {0}", typeInfo));
     }
 
     [NotNull]
