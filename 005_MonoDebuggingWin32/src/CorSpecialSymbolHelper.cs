@@ -14,10 +14,10 @@ namespace Mono.Debugging.Win32
     /// </summary>
     public bool IsGeneratedType(IMetadataType type)
     {
-      IMetadataTypeInfo anonymousOrTupleParentType = type.GetTypeInfoForMetadataType();
-      if (anonymousOrTupleParentType == null)
+      IMetadataTypeInfo typeInfo = type.GetTypeInfoForMetadataType();
+      if (typeInfo == null)
         return false;
-      return IsGeneratedType(anonymousOrTupleParentType);
+      return IsGeneratedType(typeInfo);
     }
 
     /// <summary>

@@ -41,12 +41,12 @@ namespace Mono.Debugging.Win32.RuntimeInvocation
       ResolutionMethodInfo<IMetadataType, IMetadataMethod> selectedCandidate = resolutionResult.SelectedCandidate;
       IMetadataMethod method = selectedCandidate.Method;
       IMetadataType ownerType = selectedCandidate.OwnerType;
-      ICorDebugType objectType = Adapter.MetadataBinder.ToDebuggerType(ctx, ownerType);
-      ICorDebugModule module = objectType.GetCorTypeModule(ctx);
+      ICorDebugType ownerCorType = Adapter.MetadataBinder.ToDebuggerType(ctx, ownerType);
+      ICorDebugModule module = ownerCorType.GetCorTypeModule(ctx);
       // The owner type's generic arguments come first in the type-argument list passed to the
       // call, followed by the method's own.
-      ICorDebugType[] typeGenericArguments = objectType.TypeParametersOnlyObject();
-      IMetadataType[] constructMetadataTypes = CorMetadataUtil.ConstructMetadataTypes(typeGenericArguments, ctx.Session);
+      ICorDebugType[] typeGenericArguments = ownerCorType.TypeParametersOnlyObject();
+      IMetadataType[] typeGenericMetadataArguments = CorMetadataUtil.ConstructMetadataTypes(typeGenericArguments, ctx.Session);
       var corMethodGenericArguments = CorMetadataUtil.ConstructCorTypes(resolutionResult.MethodTypeArguments, Adapter.EmptyTypeArray, Adapter.EmptyTypeArray, ctx);
       ICorValue target = invocationInfo.This;
       // Value-type receivers are boxed, because the call takes an object reference as "this".
@@ -94,7 +94,7 @@ namespace Mono.Debugging.Win32.RuntimeInvocation
         ICorValue arg = argValues[i];
         IMetadataType parameterType = parameterTypes[i];
 
-        arg = Adapter.ConvertArgIfNeeded(ctx, arg, parameterType, constructMetadataTypes, resolutionResult.MethodTypeArguments);
+        arg = Adapter.ConvertArgIfNeeded(ctx, arg, parameterType, typeGenericMetadataArguments, resolutionResult.MethodTypeArguments);
         // Numeric conversion runs after general conversion, so it sees the value that general
         // conversion produced.
         arg = Adapter.ConvertNumericArgIfNeeded(ctx, arg, parameterType);
