@@ -14,7 +14,7 @@ namespace Mono.Debugging.Win32
       ICorDebugModule module = func.GetModule();
       Mono.Debugging.Client.ManagedSymbols.IManagedSymbolReader managedReaderForModule = session.GetReaderForModule(module, canGetDebugInfoFromHost);
       if (managedReaderForModule == null)
-        return (Mono.Debugging.Client.ManagedSymbols.IManagedSymbolMethod) null;
+        return null;
       uint mdMethodDef;
       // The symbol reader indexes methods by their mdMethodDef token, so the token is read from
       // the debug function first.

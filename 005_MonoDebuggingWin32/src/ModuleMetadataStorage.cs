@@ -308,9 +308,8 @@ namespace Mono.Debugging.Win32
 
       var stream = new MemoryStream(bytes);
 
-      IMetadataAccess result = new ILReaderMetadataAccess(
+      return new ILReaderMetadataAccess(
         stream, possiblePath.IsAbsolute ? possiblePath : null, DateTime.Now);
-      return result;
     }
     
     /// <summary>

@@ -17,7 +17,7 @@ namespace Mono.Debugging.Win32.Metadata
       if (typeInfo == null)
         return new IMetadataMethod[0];
       IMetadataMethod[] methods = typeInfo.GetMethods();
-      if (flags == 0)
+      if (flags == BindingFlags.Default)
         return methods;
       return methods.Where(method => method.MatchesFlags(flags)).ToArray();
     }
