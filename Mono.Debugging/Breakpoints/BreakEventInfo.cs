@@ -66,7 +66,7 @@ namespace Mono.Debugging.Client.Breakpoints
         /// <summary>
         /// Drops the bindings of an unloaded module; the debugger has already dropped its side.
         /// </summary>
-        public void RemovaAllBindingBreakEventsAt([NotNull] Func<IBindingBreakEvent<TModule>, bool> predicate)
+        public void RemoveAllBindingBreakEventsAt([NotNull] Func<IBindingBreakEvent<TModule>, bool> predicate)
         {
             myBindingBreakEvents.RemoveAll(x => predicate(x));
         }

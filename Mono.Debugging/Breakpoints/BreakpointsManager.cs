@@ -123,10 +123,10 @@ namespace Mono.Debugging.Client.Breakpoints
                     // the same debugger event twice, which would throw.
                     if (!currentBreakEventInfo.AddBindingBreakEvent(bindingBreakEvent))
                         continue;
-                    var debuggerBreapoint = bindingBreakEvent.DebuggerBreakEvent;
+                    var debuggerBreakEvent = bindingBreakEvent.DebuggerBreakEvent;
 
-                    if (debuggerBreapoint != null)
-                        myDebuggerBreakEvents.Add(debuggerBreapoint, currentBreakEventInfo.BreakEvent);
+                    if (debuggerBreakEvent != null)
+                        myDebuggerBreakEvents.Add(debuggerBreakEvent, currentBreakEventInfo.BreakEvent);
                 }
 
                 // Counts every binding held so far, not only those from this call, so a later load
@@ -333,7 +333,7 @@ namespace Mono.Debugging.Client.Breakpoints
                 {
                     // The predicate removes the debugger event mapping as a side effect, so
                     // mapping and bindings are dropped together.
-                    currentBreakEventInfo.RemovaAllBindingBreakEventsAt(x =>
+                    currentBreakEventInfo.RemoveAllBindingBreakEventsAt(x =>
                     {
                         var predicate = x.ModuleEquals(module);
 
