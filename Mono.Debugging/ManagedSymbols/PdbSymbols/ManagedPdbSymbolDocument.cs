@@ -36,7 +36,6 @@ namespace Mono.Debugging.Client.ManagedSymbols.PdbSymbols
       URL = FileSystemPath.TryParse(myDocument.URL, FileSystemPathInternStrategy.INTERN);
       myInternalReader = internalReader;
       Origin = origin;
-      Origin = origin;
     }
   }
 }

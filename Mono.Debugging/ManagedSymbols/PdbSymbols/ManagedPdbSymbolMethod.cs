@@ -37,9 +37,9 @@ namespace Mono.Debugging.Client.ManagedSymbols.PdbSymbols
 
         // The method is expected to map to one document; the index is resolved through the reader.
         var documentIndex              = myMethod.SingleDocumentIndex();
-        var debugDocument              = myInternalReader.GetDocument(documentIndex);
+        var document                   = myInternalReader.GetDocument(documentIndex);
         // A missing document throws, so callers never receive a null document.
-        return myDocument = debugDocument ?? throw new KeyNotFoundException($"Failed to GetDocument for index {documentIndex}");
+        return myDocument = document ?? throw new KeyNotFoundException($"Failed to GetDocument for index {documentIndex}");
       }
     }
 

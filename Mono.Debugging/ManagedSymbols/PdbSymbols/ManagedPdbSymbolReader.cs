@@ -15,16 +15,16 @@ namespace Mono.Debugging.Client.ManagedSymbols.PdbSymbols
   /// </summary>
   public class ManagedPdbSymbolReader : IManagedSymbolReaderInternal
   {
-    private readonly DebugData         myDedugData;
+    private readonly DebugData         myDebugData;
     private          IManagedSymbolDocument[]        myDocuments;
     private readonly DebugDataOrigin   myOrigin;
     private readonly Dictionary<FileSystemPath, List<IManagedSymbolMethod>> myDocumentToMethods = new Dictionary<FileSystemPath, List<IManagedSymbolMethod>>();
     private readonly ReaderWriterLockSlim                                   myReaderLock        = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
     private          bool                                                   myDocumentToMethodsBuilt;
 
-    public ManagedPdbSymbolReader([NotNull] DebugData dedugData, DebugDataOrigin origin)
+    public ManagedPdbSymbolReader([NotNull] DebugData debugData, DebugDataOrigin origin)
     {
-      myDedugData = dedugData;
+      myDebugData = debugData;
       myOrigin = origin;
     }
 
@@ -33,20 +33,20 @@ namespace Mono.Debugging.Client.ManagedSymbols.PdbSymbols
     /// </summary>
     public IManagedSymbolMethod GetMethod(uint token)
     {
-      var debugMethod = myDedugData.TryGetMethod(new MetadataToken(token));
+      var debugMethod = myDebugData.TryGetMethod(new MetadataToken(token));
       return debugMethod == null ? null : new ManagedPdbSymbolMethod(debugMethod, this);
     }
 
     public IManagedSymbolDocument GetDocument(FileSystemPath url)
     {
-      var managedSymbolDocument = myDedugData.TryGetDocument(url.FullPath);
-      return managedSymbolDocument == null ? null : new ManagedPdbSymbolDocument(managedSymbolDocument, this, myOrigin);
+      var debugDocument = myDebugData.TryGetDocument(url.FullPath);
+      return debugDocument == null ? null : new ManagedPdbSymbolDocument(debugDocument, this, myOrigin);
     }
 
     public IManagedSymbolDocument GetDocument(int index)
     {
-      var managedSymbolDocument = myDedugData.TryGetDocument(index);
-      return managedSymbolDocument == null ? null : new ManagedPdbSymbolDocument(managedSymbolDocument, this, myOrigin);
+      var debugDocument = myDebugData.TryGetDocument(index);
+      return debugDocument == null ? null : new ManagedPdbSymbolDocument(debugDocument, this, myOrigin);
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ namespace Mono.Debugging.Client.ManagedSymbols.PdbSymbols
     /// </summary>
     public IManagedSymbolDocument[] GetDocuments() =>
       myDocuments ??
-      (myDocuments = myDedugData.Documents.Select(source => (IManagedSymbolDocument) new ManagedPdbSymbolDocument(source, this, myOrigin)).ToArray());
+      (myDocuments = myDebugData.Documents.Select(source => (IManagedSymbolDocument) new ManagedPdbSymbolDocument(source, this, myOrigin)).ToArray());
     
     public IManagedSymbolMethod[] GetMethodsFromDocument(FileSystemPath url)
     {
@@ -82,13 +82,13 @@ namespace Mono.Debugging.Client.ManagedSymbols.PdbSymbols
 
     private void BuildMyDocumentToMethods()
     {
-      foreach (var method in myDedugData.Methods)
+      foreach (var method in myDebugData.Methods)
       {
         // A method spanning several documents is listed under each of them, once per index it
         // reports.
         foreach (var documentIndex in method.SequencePointsDocumentIndices)
         {
-          var document = myDedugData.TryGetDocument(documentIndex);
+          var document = myDebugData.TryGetDocument(documentIndex);
           // Indices with no matching document are skipped.
           if (document == null) continue;
 
