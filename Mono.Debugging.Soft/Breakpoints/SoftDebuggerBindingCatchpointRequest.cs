@@ -20,8 +20,8 @@ namespace Mono.Debugging.Soft.Breakpoints
     public override bool Equals(IBindingBreakEvent<ModuleMirror> bindingBreakEvent)
     {
       // Equality uses only the type id, not the underlying event request.
-      return bindingBreakEvent is SoftDebuggerBindingCatchpointRequest breakpointRequest &&
-             Type.Id == breakpointRequest.Type.Id;
+      return bindingBreakEvent is SoftDebuggerBindingCatchpointRequest catchpointRequest &&
+             Type.Id == catchpointRequest.Type.Id;
     }
 
     /// <summary>
